@@ -26,8 +26,8 @@ namespace UnityEngine
         {
             var map = new Dictionary<Object, Object>();
             GameObject copy = original.CopyTree(map);
-            if (parent == null) copy.name = original.name + "(Clone)";
-            else copy.transform.SetParent(parent, false);
+            copy.name = original.name + "(Clone)";
+            if (parent != null) copy.transform.SetParent(parent, false);
             foreach (var component in map.Values.OfType<Component>())
                 foreach (var field in Fields(component.GetType()))
                     field.SetValue(component, Remap(field.GetValue(component), map));
