@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using UnityEngine;
 using Xunit;
@@ -6,7 +7,14 @@ namespace RepoTeto.Tests
 {
     public class HairMotionTests
     {
-        private readonly GameObject prefab = ModelTests.Create(ModelTests.CopyAssets()).Prefab;
+        private readonly GameObject prefab;
+
+        public HairMotionTests()
+        {
+            string directory = ModelTests.CopyAssets();
+            prefab = ModelTests.Create(directory).Prefab;
+            Directory.Delete(directory, true);
+        }
 
         /// <summary>
         /// Moves the whole character by step every frame of frameTime; returns the roots' pitch, yaw
