@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine's object model: objects, game objects, components, transforms and
-// behaviours, with Instantiate's deep copy and the Awake/OnEnable/OnDestroy messages.
+// behaviours, with Instantiate's deep copy and the Awake/OnEnable/OnDisable/OnDestroy messages.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -149,6 +149,7 @@ namespace UnityEngine
                     // Like the engine's serialisation, a script copy gets its public fields only.
                     clone = (Component)Activator.CreateInstance(component.GetType(), true);
                     foreach (var field in Fields(component.GetType()).Where(f => f.IsPublic)) field.SetValue(clone, field.GetValue(component));
+                    ((Behaviour)clone).isEnabled = ((Behaviour)component).isEnabled;
                 }
                 else clone = component.Clone();
                 map.Add(component, copy.Attach(clone));
@@ -171,7 +172,19 @@ namespace UnityEngine
 
     public class Behaviour : Component
     {
-        public bool enabled = true;
+        internal bool isEnabled = true;
+        /// <summary>Switching a script on or off in an active object sends it OnEnable or OnDisable.</summary>
+        public bool enabled
+        {
+            get { return isEnabled; }
+            set
+            {
+                if (isEnabled == value) return;
+                isEnabled = value;
+                var behaviour = this as MonoBehaviour;
+                if (behaviour != null && gameObject.activeInHierarchy) behaviour.Send(value ? "OnEnable" : "OnDisable");
+            }
+        }
     }
 
     public class MonoBehaviour : Behaviour
