@@ -60,6 +60,12 @@ namespace RepoTeto.Tests
             Assert.Equal(-12f, Tilt(UnityEngine.Object.Instantiate(prefab), new Vector3(0f, 0f, 0.5f), 1f, 40).x, 1);
             // ...and to 0.001 s (0.001 units a frame reads as 1 unit/s, not as a jump).
             Assert.Equal(-4f, Tilt(UnityEngine.Object.Instantiate(prefab), new Vector3(0f, 0f, 0.001f), 0f, 600).x, 1);
+            // Switched off while tilted and on again, the hair keeps its true rest: a still frame is at rest.
+            GameObject cycled = UnityEngine.Object.Instantiate(prefab);
+            var motion = cycled.GetComponent<TetoHairMotion>();
+            Tilt(cycled, new Vector3(0f, 0f, 0.02f), 0.02f, 100);
+            motion.enabled = false; motion.enabled = true;
+            Assert.Equal(Vector3.zero, Tilt(cycled, Vector3.zero, 0.02f, 1));
         }
     }
 }
