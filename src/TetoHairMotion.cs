@@ -1,7 +1,7 @@
 using UnityEngine;
 namespace RepoTeto{
 public sealed class TetoHairMotion:MonoBehaviour{public Transform Head;public Transform[] Roots;Quaternion[] rest;Vector3 previous,angle,velocity;
-void OnEnable(){if(!Head||Roots==null)return;previous=Head.position;angle=velocity=Vector3.zero;rest=new Quaternion[Roots.Length];for(int i=0;i<Roots.Length;i++)rest[i]=Roots[i].localRotation;}
+void OnEnable(){if(!Head||Roots==null)return;previous=Head.position;angle=velocity=Vector3.zero;rest=new Quaternion[Roots.Length];for(int i=0;i<Roots.Length;i++)rest[i]=Roots[i]?Roots[i].localRotation:Quaternion.identity;}
 void OnDisable(){if(Roots==null||rest==null||rest.Length!=Roots.Length)return;for(int i=0;i<Roots.Length;i++)if(Roots[i])Roots[i].localRotation=rest[i];}
 /// <summary>
 /// Speeds above 20 units/s (sqrMagnitude 400) count as a jump like a teleport: tilt resets to rest

@@ -18,7 +18,7 @@ namespace RepoTeto.Tests
 
         /// <summary>
         /// Moves the whole character by step every frame of frameTime; returns the roots' pitch, yaw
-        /// and roll from their rest rotations (the prefab's), in degrees, the same for every root.
+        /// and roll from their rest rotations (the prefab's), in degrees, the same for every assigned root.
         /// </summary>
         private Vector3 Tilt(GameObject teto, Vector3 step, float frameTime, int frames)
         {
@@ -28,7 +28,7 @@ namespace RepoTeto.Tests
                 Time.Step(teto, frameTime);
             }
             Transform[] roots = teto.GetComponent<TetoHairMotion>().Roots, rest = prefab.GetComponent<TetoHairMotion>().Roots;
-            Quaternion[] tilts = roots.Select((r, i) => Quaternion.Inverse(rest[i].localRotation) * r.localRotation).ToArray();
+            Quaternion[] tilts = Enumerable.Range(0, roots.Length).Where(i => roots[i]).Select(i => Quaternion.Inverse(rest[i].localRotation) * roots[i].localRotation).ToArray();
             Assert.All(tilts, t => Assert.True(Quaternion.Angle(tilts[0], t) < 0.01f));
             Vector3 euler = tilts[0].eulerAngles;
             return new Vector3(Signed(euler.x), Signed(euler.y), Signed(euler.z));
@@ -66,6 +66,10 @@ namespace RepoTeto.Tests
             Tilt(cycled, new Vector3(0f, 0f, 0.02f), 0.02f, 100);
             motion.enabled = false; motion.enabled = true;
             Assert.Equal(Vector3.zero, Tilt(cycled, Vector3.zero, 0.02f, 1));
+            // An unassigned root is skipped when the motion starts again; the others still sway.
+            motion.Roots[0] = null;
+            motion.enabled = false; motion.enabled = true;
+            Assert.Equal(-4f, Tilt(cycled, new Vector3(0f, 0f, 0.02f), 0.02f, 100).x, 1);
         }
     }
 }
