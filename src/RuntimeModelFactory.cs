@@ -98,7 +98,7 @@ namespace RepoTeto {
             if (alphaMasks.TryGetValue(source, out result)) return result;
             Color32[] pixels = source.GetPixels32();
             // The mask keeps red at 255 and alpha in green, with blue 0 and alpha 255.
-            for (int i = 0; i < pixels.Length; i++) pixels[i] = new Color32(255, 0, pixels[i].a, 255);
+            for (int i = 0; i < pixels.Length; i++) pixels[i] = new Color32(255, pixels[i].a, 0, 255);
             result = new Texture2D(source.width, source.height, TextureFormat.RGBA32, true);
             result.name = source.name + "_AlphaMask";
             result.wrapMode = source.wrapMode;
