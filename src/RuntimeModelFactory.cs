@@ -180,217 +180,223 @@ namespace RepoTeto {
                 string magic = Encoding.ASCII.GetString(reader.ReadBytes(8));
                 if (magic != "TETO0001") throw new InvalidDataException("Unknown Teto model format.");
                 GameObject root = UnityEngine.Object.Instantiate(reference);
-                root.name = "KasaneTeto";
-                root.transform.position = Vector3.zero;
-                root.transform.rotation = Quaternion.identity;
-                var animator = root.GetComponent<Animator>();
-                animator.enabled = false;
-                if (animator.avatar == null || !animator.avatar.isHuman || !animator.avatar.isValid) throw new InvalidDataException("Reference Avatar is not valid.");
-                foreach (MonoBehaviour behaviour in root.GetComponentsInChildren<MonoBehaviour>(true))
-                    if (behaviour.GetType().FullName == "JigglePhysicsPlugin.JiggleRigBuilder")
-                        behaviour.enabled = false;
-                Transform armature = root.transform.Find("Armature");
-                if (armature == null) throw new InvalidDataException("Reference armature is missing.");
-                int boneCount = Count(reader, 1024);
-                var bones = new Transform[boneCount];
-                var parents = new int[boneCount];
-                var restPosition = new Vector3[boneCount];
-                var names = new string[boneCount];
-                for (int i = 0; i < boneCount; i++) {
-                    names[i] = Text(reader);
-                    parents[i] = reader.ReadInt32();
-                    restPosition[i] = Vec(reader);
-                    if (parents[i] >= boneCount || parents[i] == i) throw new InvalidDataException("Invalid bone hierarchy.");
-                }
-                int mappingCount = Count(reader, 100);
-                var humanToBone = new Dictionary<HumanBodyBones, int>();
-                for (int i = 0; i < mappingCount; i++) {
-                    HumanBodyBones human = (HumanBodyBones)Enum.Parse(typeof(HumanBodyBones), Text(reader));
-                    int index = reader.ReadInt32();
-                    if (index < 0 || index >= boneCount) throw new InvalidDataException("Invalid human mapping.");
-                    humanToBone.Add(human, index);
-                    bones[index] = animator.GetBoneTransform(human);
-                    if (bones[index] == null) throw new InvalidDataException("Reference bone missing: " + human);
-                }
-                // Compares the left/right upper-arm spacing in the source rest pose with the
-                // reference rig's rendered spacing. Opposite signs mean the source X axis is
-                // flipped, so every rest position, vertex, normal and shape delta is negated in X
-                // later on, and triangle winding is swapped to keep faces pointing outward.
-                float restWidth = restPosition[humanToBone[HumanBodyBones.RightUpperArm]].x - restPosition[humanToBone[HumanBodyBones.LeftUpperArm]].x;
-                float renderedWidth = root.transform.InverseTransformPoint(bones[humanToBone[HumanBodyBones.RightUpperArm]].position).x - root.transform.InverseTransformPoint(bones[humanToBone[HumanBodyBones.LeftUpperArm]].position).x;
-                bool mirrored = Mathf.Sign(restWidth) != Mathf.Sign(renderedWidth);
-                if (mirrored) for (int i = 0; i < restPosition.Length; i++) restPosition[i].x = -restPosition[i].x;
-                Debug.Log("[TetoAddon] Source left/right axis corrected=" + mirrored);
-                float restEyeHeight = (restPosition[humanToBone[HumanBodyBones.LeftEye]].y + restPosition[humanToBone[HumanBodyBones.RightEye]].y) * 0.5f;
-                float modelEyeHeight = (root.transform.InverseTransformPoint(bones[humanToBone[HumanBodyBones.LeftEye]].position).y + root.transform.InverseTransformPoint(bones[humanToBone[HumanBodyBones.RightEye]].position).y) * 0.5f;
-                // Uniform scale from the source rest eye height to the reference eye height, both
-                // taken in root space. For example, a reference eye height of 1.5 over a source
-                // eye height of 1.25 gives 1.2. A value outside 0.3 to 3 or a NaN, as from a zero
-                // source eye height, rejects the file. An infinite value, from zero eye height
-                // with a nonzero reference, also fails the upper bound.
-                float scale = modelEyeHeight / restEyeHeight;
-                if (scale < 0.3f || scale > 3f || float.IsNaN(scale)) throw new InvalidDataException("Invalid reference scale.");
-                var humanBound = new bool[boneCount];
-                foreach (int index in humanToBone.Values) humanBound[index] = true;
-                // The torso keeps its spacing relative to the neck. Bones driven by Spine or Chest
-                // take this Y shift, and bones driven by Hips, Spine or Chest take the neck's Z
-                // shift, so the pelvis and torso move together instead of each snapping to its own
-                // reference bone.
-                float torsoRestY = root.transform.InverseTransformPoint(bones[humanToBone[HumanBodyBones.Neck]].position).y - restPosition[humanToBone[HumanBodyBones.Neck]].y * scale;
-                float torsoRestZ = root.transform.InverseTransformPoint(bones[humanToBone[HumanBodyBones.Neck]].position).z - restPosition[humanToBone[HumanBodyBones.Neck]].z * scale;
-                var worldOffset = new Vector3[boneCount];
-                // For each source bone, walk up to the nearest human-mapped ancestor. The offset
-                // is where that ancestor really sits in the reference rig minus where the scaled
-                // source pose puts it. Vertices and extra bones driven by it are shifted by the
-                // same amount, so geometry follows the reference skeleton's proportions.
-                for (int i = 0; i < boneCount; i++) {
-                    int parent = i;
-                    int guard = 0;
-                    while (parent >= 0 && !humanBound[parent] && ++guard <= boneCount) parent = parents[parent];
-                    if (guard > boneCount) throw new InvalidDataException("Cyclic source hierarchy.");
-                    worldOffset[i] = parent < 0 ? Vector3.zero : root.transform.InverseTransformPoint(bones[parent].position) - restPosition[parent] * scale;
-                    if (parent == humanToBone[HumanBodyBones.Spine] || parent == humanToBone[HumanBodyBones.Chest]) worldOffset[i].y = torsoRestY;
-                    if (parent == humanToBone[HumanBodyBones.Hips] || parent == humanToBone[HumanBodyBones.Spine] || parent == humanToBone[HumanBodyBones.Chest]) worldOffset[i].z = torsoRestZ;
-                    // Toe-driven geometry takes the ankle offset rather than the toe offset, so
-                    // the toes keep their source distance from the ankle.
-                    if (parent == humanToBone[HumanBodyBones.RightToes] || parent == humanToBone[HumanBodyBones.LeftToes]) {
-                        int ankle = humanToBone[parent == humanToBone[HumanBodyBones.RightToes] ? HumanBodyBones.RightFoot : HumanBodyBones.LeftFoot];
-                        worldOffset[i] = root.transform.InverseTransformPoint(bones[ankle].position) - restPosition[ankle] * scale;
+                try {
+                    root.name = "KasaneTeto";
+                    root.transform.position = Vector3.zero;
+                    root.transform.rotation = Quaternion.identity;
+                    var animator = root.GetComponent<Animator>();
+                    animator.enabled = false;
+                    if (animator.avatar == null || !animator.avatar.isHuman || !animator.avatar.isValid) throw new InvalidDataException("Reference Avatar is not valid.");
+                    foreach (MonoBehaviour behaviour in root.GetComponentsInChildren<MonoBehaviour>(true))
+                        if (behaviour.GetType().FullName == "JigglePhysicsPlugin.JiggleRigBuilder")
+                            behaviour.enabled = false;
+                    Transform armature = root.transform.Find("Armature");
+                    if (armature == null) throw new InvalidDataException("Reference armature is missing.");
+                    int boneCount = Count(reader, 1024);
+                    var bones = new Transform[boneCount];
+                    var parents = new int[boneCount];
+                    var restPosition = new Vector3[boneCount];
+                    var names = new string[boneCount];
+                    for (int i = 0; i < boneCount; i++) {
+                        names[i] = Text(reader);
+                        parents[i] = reader.ReadInt32();
+                        restPosition[i] = Vec(reader);
+                        if (parents[i] >= boneCount || parents[i] == i) throw new InvalidDataException("Invalid bone hierarchy.");
                     }
-                    // Eye-driven geometry follows the head offset, so the eyes stay fixed in the
-                    // face instead of being pulled onto the reference eye bones.
-                    if (parent == humanToBone[HumanBodyBones.LeftEye] || parent == humanToBone[HumanBodyBones.RightEye])
-                        worldOffset[i] = root.transform.InverseTransformPoint(bones[humanToBone[HumanBodyBones.Head]].position) - restPosition[humanToBone[HumanBodyBones.Head]] * scale;
-                    // Bones without a human mapping have no counterpart in the reference rig. They
-                    // are created fresh here and parented and positioned in the loops below. They
-                    // must exist before parenting, because a child may come before its parent in
-                    // the list.
-                    if (!humanBound[i]) bones[i] = new GameObject(names[i]).transform;
-                }
-                Debug.Log("[TetoAddon] Torso rest spacing preserved relative to neck: yShift=" + torsoRestY +
-                    "; source neck/chest spacing=" + ((restPosition[humanToBone[HumanBodyBones.Neck]].y - restPosition[humanToBone[HumanBodyBones.Chest]].y) * scale));
-                Debug.Log("[TetoAddon] Pelvis/torso depth aligned together: zShift=" + torsoRestZ + "; toe vertices retain ankle offset.");
-                // Parenting uses worldPositionStays false. World positions are set in a separate
-                // pass afterwards, so the parenting order cannot distort them.
-                for (int i = 0; i < boneCount; i++) if (!humanBound[i]) bones[i].SetParent(parents[i] < 0 ? armature : bones[parents[i]], false);
-                var boneIndexes = new Dictionary<Transform, int>();
-                for (int i = 0; i < boneCount; i++) if (!humanBound[i]) boneIndexes.Add(bones[i], i);
-                foreach (Transform transform in root.GetComponentsInChildren<Transform>(true)) {
-                    int index;
-                    if (boneIndexes.TryGetValue(transform, out index)) transform.position = root.transform.TransformPoint((restPosition[index] * scale) + worldOffset[index]);
-                }
-                Debug.Log("[TetoAddon] Original reference Avatar reused=" + (animator.avatar == reference.GetComponent<Animator>().avatar) + "; skeleton=" + reference.name + "; humanScale=" + animator.humanScale + "; eyeHeight=" + modelEyeHeight);
-                Debug.Log("[TetoAddon] Reference animation visibility preserved: " + animator.cullingMode);
-
-                int vertexCount = Count(reader, 100000);
-                var vertices = new Vector3[vertexCount]; var normals = new Vector3[vertexCount];
-                var uvs = new Vector2[vertexCount]; var weights = new BoneWeight[vertexCount];
-                for (int i = 0; i < vertexCount; i++) {
-                    vertices[i] = Vec(reader) * scale; normals[i] = Vec(reader);
-                    if (mirrored) { vertices[i].x = -vertices[i].x; normals[i].x = -normals[i].x; }
-                    uvs[i] = new Vector2(reader.ReadSingle(), reader.ReadSingle());
-                    BoneWeight w = new BoneWeight();
-                    w.boneIndex0 = reader.ReadInt32(); w.boneIndex1 = reader.ReadInt32(); w.boneIndex2 = reader.ReadInt32(); w.boneIndex3 = reader.ReadInt32();
-                    w.weight0 = reader.ReadSingle(); w.weight1 = reader.ReadSingle(); w.weight2 = reader.ReadSingle(); w.weight3 = reader.ReadSingle();
-                    weights[i] = w;
-                    // Each vertex is moved by the weighted blend of its bones' offsets. This
-                    // assumes the four weights sum to 1. Bone indices are not range-checked, so an
-                    // index outside 0 to boneCount-1 throws IndexOutOfRangeException.
-                    vertices[i] += (worldOffset[w.boneIndex0] * w.weight0 + worldOffset[w.boneIndex1] * w.weight1 + worldOffset[w.boneIndex2] * w.weight2 + worldOffset[w.boneIndex3] * w.weight3);
-                }
-                Mesh mesh = new Mesh();
-                mesh.name = "TdaVkTeto";
-                // Switches to 32-bit indices, because the vertex count may go up to 100000, beyond
-                // the 65535 limit of 16-bit indices.
-                mesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
-                mesh.vertices = vertices; mesh.normals = normals; mesh.uv = uvs; mesh.boneWeights = weights;
-                var poses = new Matrix4x4[boneCount];
-                // Bind poses are taken after every bone is placed, using root space as mesh space.
-                // The mesh therefore binds exactly to the current reference pose, and the Body
-                // transform is reset to identity below to match.
-                for (int i = 0; i < boneCount; i++) poses[i] = bones[i].worldToLocalMatrix * root.transform.localToWorldMatrix;
-                mesh.bindposes = poses;
-                int materialCount = Count(reader, 128); mesh.subMeshCount = materialCount;
-                var materials = new Material[materialCount]; var textures = new Dictionary<string, Texture2D>();
-                for (int material = 0; material < materialCount; material++) {
-                    string slot = Text(reader), textureName = Text(reader);
-                    Color color = new Color(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
-                    bool outline = reader.ReadByte() != 0;
-                    Texture2D texture = null;
-                    if (textureName.Length > 0) {
-                        if (Path.GetFileName(textureName) != textureName) throw new InvalidDataException("Invalid texture filename.");
-                        if (!textures.TryGetValue(textureName, out texture)) { texture = Texture(Path.Combine(directory, textureName)); textures.Add(textureName, texture); }
-                    }
-                    var surfaces = reference.transform.Find("Body").GetComponent<SkinnedMeshRenderer>().sharedMaterials;
-                    // The slot name chooses a reference material to copy. A name starting with
-                    // neck or face uses material 2, a name containing hair uses material 4, and
-                    // anything else uses material 0. The index is clamped to the last material
-                    // when the reference has fewer.
-                    int surfaceIndex = slot.StartsWith("neck", StringComparison.OrdinalIgnoreCase) || slot.StartsWith("face", StringComparison.OrdinalIgnoreCase)
-                        ? 2 : slot.IndexOf("hair", StringComparison.OrdinalIgnoreCase) >= 0 ? 4 : 0;
-                    materials[material] = ReferenceSurface(surfaces[Mathf.Min(surfaceIndex, surfaces.Length - 1)], texture, color, slot);
-                    int indexCount = Count(reader, 1000000);
-                    if (indexCount % 3 != 0) throw new InvalidDataException("Invalid triangles.");
-                    // A back-face copy of the triangles is added only when the slot asks for an
-                    // outline and the copied shader has no outline width of its own. This doubles
-                    // the index array. The copies swap the second and third index to reverse
-                    // winding, for example 0,1,2 becomes 0,2,1.
-                    bool addBackface = outline && !materials[material].HasProperty("_OutlineWidth");
-                    int[] indexes = new int[addBackface ? indexCount * 2 : indexCount];
-                    for (int i = 0; i < indexCount; i++) {
-                        indexes[i] = reader.ReadInt32();
-                        if (indexes[i] < 0 || indexes[i] >= vertexCount) throw new InvalidDataException("Invalid vertex index.");
-                    }
-                    // Mirroring X reverses winding, so swapping two indices per triangle restores
-                    // outward-facing triangles. This must happen before the back-face copy, which
-                    // inverts the already corrected order.
-                    if (mirrored) for (int i = 0; i < indexCount; i += 3) { int tmp = indexes[i + 1]; indexes[i + 1] = indexes[i + 2]; indexes[i + 2] = tmp; }
-                    if (addBackface) for (int i = 0; i < indexCount; i += 3) {
-                        indexes[indexCount + i] = indexes[i];
-                        indexes[indexCount + i + 1] = indexes[i + 2];
-                        indexes[indexCount + i + 2] = indexes[i + 1];
-                    }
-                    mesh.SetTriangles(indexes, material);
-                }
-                int shapeCount = Count(reader, 256);
-                // Each blend shape frame at weight 100 holds only position deltas. Vertices absent
-                // from the list keep a zero delta, and shared zero normal and tangent deltas leave
-                // shading unchanged.
-                var zeroNormals = new Vector3[vertexCount];
-                for (int shape = 0; shape < shapeCount; shape++) {
-                    string name = Text(reader); int affected = Count(reader, vertexCount);
-                    var positions = new Vector3[vertexCount];
-                    for (int i = 0; i < affected; i++) {
+                    int mappingCount = Count(reader, 100);
+                    var humanToBone = new Dictionary<HumanBodyBones, int>();
+                    for (int i = 0; i < mappingCount; i++) {
+                        HumanBodyBones human = (HumanBodyBones)Enum.Parse(typeof(HumanBodyBones), Text(reader));
                         int index = reader.ReadInt32();
-                        if (index < 0 || index >= vertexCount) throw new InvalidDataException("Invalid shape vertex.");
-                        positions[index] = Vec(reader) * scale;
-                        if (mirrored) positions[index].x = -positions[index].x;
+                        if (index < 0 || index >= boneCount) throw new InvalidDataException("Invalid human mapping.");
+                        humanToBone.Add(human, index);
+                        bones[index] = animator.GetBoneTransform(human);
+                        if (bones[index] == null) throw new InvalidDataException("Reference bone missing: " + human);
                     }
-                    mesh.AddBlendShapeFrame(name, 100f, positions, zeroNormals, zeroNormals);
-                }
-                // The file must be used up exactly. Leftover bytes mean the layout did not match
-                // what was read.
-                if (reader.BaseStream.Position != reader.BaseStream.Length) throw new InvalidDataException("Trailing model data.");
-                mesh.RecalculateBounds();
+                    // Compares the left/right upper-arm spacing in the source rest pose with the
+                    // reference rig's rendered spacing. Opposite signs mean the source X axis is
+                    // flipped, so every rest position, vertex, normal and shape delta is negated in X
+                    // later on, and triangle winding is swapped to keep faces pointing outward.
+                    float restWidth = restPosition[humanToBone[HumanBodyBones.RightUpperArm]].x - restPosition[humanToBone[HumanBodyBones.LeftUpperArm]].x;
+                    float renderedWidth = root.transform.InverseTransformPoint(bones[humanToBone[HumanBodyBones.RightUpperArm]].position).x - root.transform.InverseTransformPoint(bones[humanToBone[HumanBodyBones.LeftUpperArm]].position).x;
+                    bool mirrored = Mathf.Sign(restWidth) != Mathf.Sign(renderedWidth);
+                    if (mirrored) for (int i = 0; i < restPosition.Length; i++) restPosition[i].x = -restPosition[i].x;
+                    Debug.Log("[TetoAddon] Source left/right axis corrected=" + mirrored);
+                    float restEyeHeight = (restPosition[humanToBone[HumanBodyBones.LeftEye]].y + restPosition[humanToBone[HumanBodyBones.RightEye]].y) * 0.5f;
+                    float modelEyeHeight = (root.transform.InverseTransformPoint(bones[humanToBone[HumanBodyBones.LeftEye]].position).y + root.transform.InverseTransformPoint(bones[humanToBone[HumanBodyBones.RightEye]].position).y) * 0.5f;
+                    // Uniform scale from the source rest eye height to the reference eye height, both
+                    // taken in root space. For example, a reference eye height of 1.5 over a source
+                    // eye height of 1.25 gives 1.2. A value outside 0.3 to 3 or a NaN, as from a zero
+                    // source eye height, rejects the file. An infinite value, from zero eye height
+                    // with a nonzero reference, also fails the upper bound.
+                    float scale = modelEyeHeight / restEyeHeight;
+                    if (scale < 0.3f || scale > 3f || float.IsNaN(scale)) throw new InvalidDataException("Invalid reference scale.");
+                    var humanBound = new bool[boneCount];
+                    foreach (int index in humanToBone.Values) humanBound[index] = true;
+                    // The torso keeps its spacing relative to the neck. Bones driven by Spine or Chest
+                    // take this Y shift, and bones driven by Hips, Spine or Chest take the neck's Z
+                    // shift, so the pelvis and torso move together instead of each snapping to its own
+                    // reference bone.
+                    float torsoRestY = root.transform.InverseTransformPoint(bones[humanToBone[HumanBodyBones.Neck]].position).y - restPosition[humanToBone[HumanBodyBones.Neck]].y * scale;
+                    float torsoRestZ = root.transform.InverseTransformPoint(bones[humanToBone[HumanBodyBones.Neck]].position).z - restPosition[humanToBone[HumanBodyBones.Neck]].z * scale;
+                    var worldOffset = new Vector3[boneCount];
+                    // For each source bone, walk up to the nearest human-mapped ancestor. The offset
+                    // is where that ancestor really sits in the reference rig minus where the scaled
+                    // source pose puts it. Vertices and extra bones driven by it are shifted by the
+                    // same amount, so geometry follows the reference skeleton's proportions.
+                    for (int i = 0; i < boneCount; i++) {
+                        int parent = i;
+                        int guard = 0;
+                        while (parent >= 0 && !humanBound[parent] && ++guard <= boneCount) parent = parents[parent];
+                        if (guard > boneCount) throw new InvalidDataException("Cyclic source hierarchy.");
+                        worldOffset[i] = parent < 0 ? Vector3.zero : root.transform.InverseTransformPoint(bones[parent].position) - restPosition[parent] * scale;
+                        if (parent == humanToBone[HumanBodyBones.Spine] || parent == humanToBone[HumanBodyBones.Chest]) worldOffset[i].y = torsoRestY;
+                        if (parent == humanToBone[HumanBodyBones.Hips] || parent == humanToBone[HumanBodyBones.Spine] || parent == humanToBone[HumanBodyBones.Chest]) worldOffset[i].z = torsoRestZ;
+                        // Toe-driven geometry takes the ankle offset rather than the toe offset, so
+                        // the toes keep their source distance from the ankle.
+                        if (parent == humanToBone[HumanBodyBones.RightToes] || parent == humanToBone[HumanBodyBones.LeftToes]) {
+                            int ankle = humanToBone[parent == humanToBone[HumanBodyBones.RightToes] ? HumanBodyBones.RightFoot : HumanBodyBones.LeftFoot];
+                            worldOffset[i] = root.transform.InverseTransformPoint(bones[ankle].position) - restPosition[ankle] * scale;
+                        }
+                        // Eye-driven geometry follows the head offset, so the eyes stay fixed in the
+                        // face instead of being pulled onto the reference eye bones.
+                        if (parent == humanToBone[HumanBodyBones.LeftEye] || parent == humanToBone[HumanBodyBones.RightEye])
+                            worldOffset[i] = root.transform.InverseTransformPoint(bones[humanToBone[HumanBodyBones.Head]].position) - restPosition[humanToBone[HumanBodyBones.Head]] * scale;
+                        // Bones without a human mapping have no counterpart in the reference rig. They
+                        // are created fresh here under the armature, and given their own parents and
+                        // positions in the loops below. They must exist before parenting, because a
+                        // child may come before its parent in the list.
+                        if (!humanBound[i]) { bones[i] = new GameObject(names[i]).transform; bones[i].SetParent(armature, false); }
+                    }
+                    Debug.Log("[TetoAddon] Torso rest spacing preserved relative to neck: yShift=" + torsoRestY +
+                        "; source neck/chest spacing=" + ((restPosition[humanToBone[HumanBodyBones.Neck]].y - restPosition[humanToBone[HumanBodyBones.Chest]].y) * scale));
+                    Debug.Log("[TetoAddon] Pelvis/torso depth aligned together: zShift=" + torsoRestZ + "; toe vertices retain ankle offset.");
+                    // Parenting uses worldPositionStays false. World positions are set in a separate
+                    // pass afterwards, so the parenting order cannot distort them.
+                    for (int i = 0; i < boneCount; i++) if (!humanBound[i]) bones[i].SetParent(parents[i] < 0 ? armature : bones[parents[i]], false);
+                    var boneIndexes = new Dictionary<Transform, int>();
+                    for (int i = 0; i < boneCount; i++) if (!humanBound[i]) boneIndexes.Add(bones[i], i);
+                    foreach (Transform transform in root.GetComponentsInChildren<Transform>(true)) {
+                        int index;
+                        if (boneIndexes.TryGetValue(transform, out index)) transform.position = root.transform.TransformPoint((restPosition[index] * scale) + worldOffset[index]);
+                    }
+                    Debug.Log("[TetoAddon] Original reference Avatar reused=" + (animator.avatar == reference.GetComponent<Animator>().avatar) + "; skeleton=" + reference.name + "; humanScale=" + animator.humanScale + "; eyeHeight=" + modelEyeHeight);
+                    Debug.Log("[TetoAddon] Reference animation visibility preserved: " + animator.cullingMode);
 
-                Transform bodyTransform = root.transform.Find("Body");
-                SkinnedMeshRenderer renderer = bodyTransform == null ? null : bodyTransform.GetComponent<SkinnedMeshRenderer>();
-                if (renderer == null) throw new InvalidDataException("Reference Body renderer is missing.");
-                bodyTransform.localPosition = Vector3.zero;
-                bodyTransform.localRotation = Quaternion.identity;
-                bodyTransform.localScale = Vector3.one;
-                renderer.sharedMesh = mesh;
-                renderer.sharedMaterials = materials;
-                renderer.bones = bones;
-                // Fixed bone indices here and below assume the prepared file's bone order.
-                renderer.rootBone = bones[4];
-                renderer.quality = SkinQuality.Bone4;
-                SetMeshBounds(renderer, mesh);
-                var hairMotion = root.AddComponent<TetoHairMotion>();
-                hairMotion.Head = bones[9];
-                hairMotion.Roots = new[] { bones[154], bones[160], bones[19], bones[21], bones[23], bones[15], bones[17] };
-                Debug.Log("[TetoAddon] Teto geometry: vertices=" + vertexCount + ", materials=" + materialCount + ", shapes=" + shapeCount);
-                return root;
+                    int vertexCount = Count(reader, 100000);
+                    var vertices = new Vector3[vertexCount]; var normals = new Vector3[vertexCount];
+                    var uvs = new Vector2[vertexCount]; var weights = new BoneWeight[vertexCount];
+                    for (int i = 0; i < vertexCount; i++) {
+                        vertices[i] = Vec(reader) * scale; normals[i] = Vec(reader);
+                        if (mirrored) { vertices[i].x = -vertices[i].x; normals[i].x = -normals[i].x; }
+                        uvs[i] = new Vector2(reader.ReadSingle(), reader.ReadSingle());
+                        BoneWeight w = new BoneWeight();
+                        w.boneIndex0 = reader.ReadInt32(); w.boneIndex1 = reader.ReadInt32(); w.boneIndex2 = reader.ReadInt32(); w.boneIndex3 = reader.ReadInt32();
+                        w.weight0 = reader.ReadSingle(); w.weight1 = reader.ReadSingle(); w.weight2 = reader.ReadSingle(); w.weight3 = reader.ReadSingle();
+                        weights[i] = w;
+                        // Each vertex is moved by the weighted blend of its bones' offsets. This
+                        // assumes the four weights sum to 1. Bone indices are not range-checked, so an
+                        // index outside 0 to boneCount-1 throws IndexOutOfRangeException.
+                        vertices[i] += (worldOffset[w.boneIndex0] * w.weight0 + worldOffset[w.boneIndex1] * w.weight1 + worldOffset[w.boneIndex2] * w.weight2 + worldOffset[w.boneIndex3] * w.weight3);
+                    }
+                    Mesh mesh = new Mesh();
+                    mesh.name = "TdaVkTeto";
+                    // Switches to 32-bit indices, because the vertex count may go up to 100000, beyond
+                    // the 65535 limit of 16-bit indices.
+                    mesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
+                    mesh.vertices = vertices; mesh.normals = normals; mesh.uv = uvs; mesh.boneWeights = weights;
+                    var poses = new Matrix4x4[boneCount];
+                    // Bind poses are taken after every bone is placed, using root space as mesh space.
+                    // The mesh therefore binds exactly to the current reference pose, and the Body
+                    // transform is reset to identity below to match.
+                    for (int i = 0; i < boneCount; i++) poses[i] = bones[i].worldToLocalMatrix * root.transform.localToWorldMatrix;
+                    mesh.bindposes = poses;
+                    int materialCount = Count(reader, 128); mesh.subMeshCount = materialCount;
+                    var materials = new Material[materialCount]; var textures = new Dictionary<string, Texture2D>();
+                    for (int material = 0; material < materialCount; material++) {
+                        string slot = Text(reader), textureName = Text(reader);
+                        Color color = new Color(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
+                        bool outline = reader.ReadByte() != 0;
+                        Texture2D texture = null;
+                        if (textureName.Length > 0) {
+                            if (Path.GetFileName(textureName) != textureName) throw new InvalidDataException("Invalid texture filename.");
+                            if (!textures.TryGetValue(textureName, out texture)) { texture = Texture(Path.Combine(directory, textureName)); textures.Add(textureName, texture); }
+                        }
+                        var surfaces = reference.transform.Find("Body").GetComponent<SkinnedMeshRenderer>().sharedMaterials;
+                        // The slot name chooses a reference material to copy. A name starting with
+                        // neck or face uses material 2, a name containing hair uses material 4, and
+                        // anything else uses material 0. The index is clamped to the last material
+                        // when the reference has fewer.
+                        int surfaceIndex = slot.StartsWith("neck", StringComparison.OrdinalIgnoreCase) || slot.StartsWith("face", StringComparison.OrdinalIgnoreCase)
+                            ? 2 : slot.IndexOf("hair", StringComparison.OrdinalIgnoreCase) >= 0 ? 4 : 0;
+                        materials[material] = ReferenceSurface(surfaces[Mathf.Min(surfaceIndex, surfaces.Length - 1)], texture, color, slot);
+                        int indexCount = Count(reader, 1000000);
+                        if (indexCount % 3 != 0) throw new InvalidDataException("Invalid triangles.");
+                        // A back-face copy of the triangles is added only when the slot asks for an
+                        // outline and the copied shader has no outline width of its own. This doubles
+                        // the index array. The copies swap the second and third index to reverse
+                        // winding, for example 0,1,2 becomes 0,2,1.
+                        bool addBackface = outline && !materials[material].HasProperty("_OutlineWidth");
+                        int[] indexes = new int[addBackface ? indexCount * 2 : indexCount];
+                        for (int i = 0; i < indexCount; i++) {
+                            indexes[i] = reader.ReadInt32();
+                            if (indexes[i] < 0 || indexes[i] >= vertexCount) throw new InvalidDataException("Invalid vertex index.");
+                        }
+                        // Mirroring X reverses winding, so swapping two indices per triangle restores
+                        // outward-facing triangles. This must happen before the back-face copy, which
+                        // inverts the already corrected order.
+                        if (mirrored) for (int i = 0; i < indexCount; i += 3) { int tmp = indexes[i + 1]; indexes[i + 1] = indexes[i + 2]; indexes[i + 2] = tmp; }
+                        if (addBackface) for (int i = 0; i < indexCount; i += 3) {
+                            indexes[indexCount + i] = indexes[i];
+                            indexes[indexCount + i + 1] = indexes[i + 2];
+                            indexes[indexCount + i + 2] = indexes[i + 1];
+                        }
+                        mesh.SetTriangles(indexes, material);
+                    }
+                    int shapeCount = Count(reader, 256);
+                    // Each blend shape frame at weight 100 holds only position deltas. Vertices absent
+                    // from the list keep a zero delta, and shared zero normal and tangent deltas leave
+                    // shading unchanged.
+                    var zeroNormals = new Vector3[vertexCount];
+                    for (int shape = 0; shape < shapeCount; shape++) {
+                        string name = Text(reader); int affected = Count(reader, vertexCount);
+                        var positions = new Vector3[vertexCount];
+                        for (int i = 0; i < affected; i++) {
+                            int index = reader.ReadInt32();
+                            if (index < 0 || index >= vertexCount) throw new InvalidDataException("Invalid shape vertex.");
+                            positions[index] = Vec(reader) * scale;
+                            if (mirrored) positions[index].x = -positions[index].x;
+                        }
+                        mesh.AddBlendShapeFrame(name, 100f, positions, zeroNormals, zeroNormals);
+                    }
+                    // The file must be used up exactly. Leftover bytes mean the layout did not match
+                    // what was read.
+                    if (reader.BaseStream.Position != reader.BaseStream.Length) throw new InvalidDataException("Trailing model data.");
+                    mesh.RecalculateBounds();
+
+                    Transform bodyTransform = root.transform.Find("Body");
+                    SkinnedMeshRenderer renderer = bodyTransform == null ? null : bodyTransform.GetComponent<SkinnedMeshRenderer>();
+                    if (renderer == null) throw new InvalidDataException("Reference Body renderer is missing.");
+                    bodyTransform.localPosition = Vector3.zero;
+                    bodyTransform.localRotation = Quaternion.identity;
+                    bodyTransform.localScale = Vector3.one;
+                    renderer.sharedMesh = mesh;
+                    renderer.sharedMaterials = materials;
+                    renderer.bones = bones;
+                    // Fixed bone indices here and below assume the prepared file's bone order.
+                    renderer.rootBone = bones[4];
+                    renderer.quality = SkinQuality.Bone4;
+                    SetMeshBounds(renderer, mesh);
+                    var hairMotion = root.AddComponent<TetoHairMotion>();
+                    hairMotion.Head = bones[9];
+                    hairMotion.Roots = new[] { bones[154], bones[160], bones[19], bones[21], bones[23], bones[15], bones[17] };
+                    Debug.Log("[TetoAddon] Teto geometry: vertices=" + vertexCount + ", materials=" + materialCount + ", shapes=" + shapeCount);
+                    return root;
+                } catch {
+                    // A rejected file leaves no copy of the reference, and none of its new bones, behind.
+                    UnityEngine.Object.Destroy(root);
+                    throw;
+                }
             }
         }
         /// <summary>
