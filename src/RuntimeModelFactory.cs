@@ -68,7 +68,7 @@ namespace RepoTeto {
             if (material.HasProperty("_Cutoff")) {
                 material.SetFloat("_Cutoff", 0.25f);
                 if (material.HasProperty("_Mode")) { material.SetFloat("_Mode", 1f); material.EnableKeyword("_ALPHATEST_ON"); }
-                material.renderQueue = 2450;
+                material.renderQueue = (int)UnityEngine.Rendering.RenderQueue.AlphaTest;
             }
             return material;
         }
@@ -85,7 +85,7 @@ namespace RepoTeto {
             foreach (string property in new[] { "_MatcapStrength", "_SpecularStrength", "_RflStrength", "_RimStrength" })
                 if (material.HasProperty(property)) material.SetFloat(property, 0f);
             if (material.HasProperty("_Cutoff")) material.SetFloat("_Cutoff", 0.25f);
-            material.renderQueue = 2450;
+            material.renderQueue = (int)UnityEngine.Rendering.RenderQueue.AlphaTest;
             return material;
         }
         /// <summary>

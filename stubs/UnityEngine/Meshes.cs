@@ -8,6 +8,7 @@ using UnityEngine.Rendering;
 namespace UnityEngine.Rendering
 {
     public enum IndexFormat { UInt16, UInt32 }
+    public enum RenderQueue { AlphaTest = 2450 }
 }
 
 namespace UnityEngine
