@@ -443,7 +443,7 @@ namespace RepoTeto {
                 int comparedBones = 0;
                 // The loop covers HumanBodyBones values 0 to 54. Bones that either rig lacks are
                 // skipped and not counted. Only the first 23 bones are logged individually.
-                for (int bone = 0; bone < 55; bone++) {
+                for (int bone = 0; bone < (int)HumanBodyBones.LastBone; bone++) {
                     Transform copied = copyAnimator.GetBoneTransform((HumanBodyBones)bone);
                     Transform original = sourceAnimator.GetBoneTransform((HumanBodyBones)bone);
                     if (copied == null || original == null) continue;
