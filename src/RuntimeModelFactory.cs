@@ -147,17 +147,17 @@ namespace RepoTeto {
                 }
                 // Temporarily shows only the small form to frame its portrait, then restores the
                 // body and re-enables the small animator.
-                Transform pearToRoot = root.transform.Find("Smol");
+                Transform peartoRoot = root.transform.Find("Smol");
                 root.transform.Find("Body").gameObject.SetActive(false);
-                pearToRoot.gameObject.SetActive(true);
-                SkinnedMeshRenderer pear = pearToRoot.GetComponentInChildren<SkinnedMeshRenderer>(true);
+                peartoRoot.gameObject.SetActive(true);
+                SkinnedMeshRenderer pear = peartoRoot.GetComponentInChildren<SkinnedMeshRenderer>(true);
                 Bounds pearBounds = SkinnedWorldBounds(pear);
                 float pearSize = Mathf.Max(Mathf.Max(pearBounds.size.y, pearBounds.size.x) * 0.58f, 0.2f);
                 Texture2D pearThumbnail = Portrait(root, pearBounds.center, pearSize);
                 File.WriteAllBytes(Path.Combine(directory, "preview-teto.png"), result.Thumbnail.EncodeToPNG());
                 File.WriteAllBytes(Path.Combine(directory, "preview-pearto.png"), pearThumbnail.EncodeToPNG());
-                pearToRoot.gameObject.SetActive(false);
-                pearToRoot.GetComponent<Animator>().enabled = true;
+                peartoRoot.gameObject.SetActive(false);
+                peartoRoot.GetComponent<Animator>().enabled = true;
                 root.transform.Find("Body").gameObject.SetActive(true);
                 CreateUiPortraits(directory, root, result);
                 animator.enabled = true;
