@@ -493,8 +493,8 @@ namespace RepoTeto {
                             animator.enabled = false;
                             Bounds bounds = SkinnedWorldBounds(mesh);
                             bool modelBody = template == root;
-                            string suffix = "test-body-" + (modelBody ? "teto" : "reference") + "-" + state;
-                            File.WriteAllBytes(Path.Combine(directory, suffix + "-side.png"), Portrait(body, bounds.center, bounds.size.y * 0.56f, false, false, true).EncodeToPNG());
+                            string baseName = "test-body-" + (modelBody ? "teto" : "reference") + "-" + state;
+                            File.WriteAllBytes(Path.Combine(directory, baseName + "-side.png"), Portrait(body, bounds.center, bounds.size.y * 0.56f, false, false, true).EncodeToPNG());
                             if (state == "Bind" || state == "Stand") {
                                 var baked = new Mesh();
                                 mesh.BakeMesh(baked);
@@ -510,13 +510,13 @@ namespace RepoTeto {
                                 if (feetSamples == 0) throw new InvalidDataException("Feet sample is empty.");
                                 feet /= feetSamples;
                                 Debug.Log("[TetoAddon] Feet framing: " + (modelBody ? "teto" : "reference") + " " + state + ", centre=" + feet + ", samples=" + feetSamples);
-                                File.WriteAllBytes(Path.Combine(directory, suffix + "-feet.png"), Portrait(body, feet, 0.19f, false, false, true, 0.8f).EncodeToPNG());
+                                File.WriteAllBytes(Path.Combine(directory, baseName + "-feet.png"), Portrait(body, feet, 0.19f, false, false, true, 0.8f).EncodeToPNG());
                             }
                             var testMesh = new Mesh();
                             mesh.BakeMesh(testMesh);
                             try {
                                 Vector3[] poseVertices = testMesh.vertices;
-                                using (var poseWriter = new BinaryWriter(File.Create(Path.Combine(directory, suffix + ".vertices")))) {
+                                using (var poseWriter = new BinaryWriter(File.Create(Path.Combine(directory, baseName + ".vertices")))) {
                                     poseWriter.Write(poseVertices.Length);
                                     foreach (Vector3 vertex in poseVertices) {
                                         Vector3 worldPoint = mesh.transform.TransformPoint(vertex);
